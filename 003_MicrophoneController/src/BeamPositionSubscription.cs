@@ -1,4 +1,3 @@
-using MicrophoneController.Dtos;
 using MicrophoneController.Model;
 using MicrophoneController.NetworkAdapters;
 using MicrophoneController.SscMessages;

@@ -197,9 +197,9 @@ namespace MicrophoneController
         {
             return audioThreshold switch
             {
-                AudioThresholdLevel.Low => "quiet_room",
-                AudioThresholdLevel.Medium => "normal_room",
-                AudioThresholdLevel.High => "loud_room",
+                AudioThresholdLevel.Quiet => "quiet_room",
+                AudioThresholdLevel.Normal => "normal_room",
+                AudioThresholdLevel.Loud => "loud_room",
                 _ => throw new Exception("Unrecognized audio threshold level")
             };
         }

@@ -59,4 +59,11 @@ namespace MicrophoneController
         void SetAndActivatePriorityZone(int azimuthMin, int azimuthMax);
         void DeactivatePriorityZone();
     }
+
+    /// <summary>
+    /// Shure controllers add nothing of their own to the common client.
+    /// </summary>
+    public interface IShureMicrophoneControllerClient : IMicrophoneControllerClient
+    {
+    }
 }

@@ -23,8 +23,8 @@ namespace MicrophoneController
         public IMicrophoneControllerClient CreateMicrophoneControllerClient(MicrophoneTypeModel microphoneType) =>
             microphoneType switch
             {
-                MicrophoneTypeModel.Shure => new ShureMicrophoneControllerClient(_tcpClientFactory, _config),
-                MicrophoneTypeModel.Fenlanix => new FenlanixMicrophoneControllerClient(_udpClientFactory, _config),
+                MicrophoneTypeModel.ShureMXA920 => new ShureMicrophoneControllerClient(_tcpClientFactory, _config),
+                MicrophoneTypeModel.FenlanixTeamConnectCeiling2 => new FenlanixMicrophoneControllerClient(_udpClientFactory, _config),
                 _ => null
             };
     }

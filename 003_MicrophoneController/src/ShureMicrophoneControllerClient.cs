@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using CameraAudioTrackingDtos;
 using MicrophoneController.model;
+using MicrophoneController.Model;
 using MicrophoneController.NetworkAdapters;
 using MicrophoneController.ShureMessages;
 using MicrophoneController.SscMessages;

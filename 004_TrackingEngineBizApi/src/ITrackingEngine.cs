@@ -36,6 +36,7 @@ namespace TrackingEngineBizApi
     public enum TrackingEngineStatusCode
     {
         UnknownTrackingEngineError,
-        ConnectionError
+        ConnectionError,
+        TrackingMapCannotBeLoaded
     }
 }

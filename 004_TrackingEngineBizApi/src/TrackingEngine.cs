@@ -28,13 +28,13 @@ namespace TrackingEngineBizApi
         /// <summary>
         /// Maps each threshold level to the number handed to the tracking algorithm. The getter
         /// searches this table in reverse, so every value must stay unique. An algorithm value not
-        /// listed here reads back as LOW, the default key.
+        /// listed here reads back as Max, the default key.
         /// </summary>
         private static readonly Dictionary<PriorityPresetThresholdLevel, int> _priorityPresetThresholdDictionary = new Dictionary<PriorityPresetThresholdLevel, int>
         {
-            {PriorityPresetThresholdLevel.LOW, 0},
-            {PriorityPresetThresholdLevel.MEDIUM, 20},
-            {PriorityPresetThresholdLevel.HIGH, 40}
+            {PriorityPresetThresholdLevel.Low, 0},
+            {PriorityPresetThresholdLevel.Mid, 20},
+            {PriorityPresetThresholdLevel.Max, 40}
         };
         private readonly ILogger _logger = LogManager.GetCurrentClassLogger();
 
@@ -130,7 +130,7 @@ namespace TrackingEngineBizApi
         public PriorityPresetThresholdLevel PriorityPresetThreshold
         {
             // Reverse lookup from the algorithm's numeric threshold, for example 20 reads back as
-            // MEDIUM.
+            // Mid.
             get => _priorityPresetThresholdDictionary.FirstOrDefault(t => t.Value == _trackingAlgorithm.PriorityPresetThreshold).Key;
             set
             {
@@ -174,9 +174,9 @@ namespace TrackingEngineBizApi
             {
                 try
                 {
-                    // Only the MicA910f client accepts a threshold level. For any other model the
+                    // Only the FenlanixTeamConnectCeiling2 client accepts a threshold level. For any other model the
                     // value is just stored locally.
-                    if (_microphoneTypeModel == MicrophoneTypeModel.MicA910f)
+                    if (_microphoneTypeModel == MicrophoneTypeModel.FenlanixTeamConnectCeiling2)
                     {
                         // No need to throw if microphone client is null.
                         if (_microphoneClient is IFenlanixMicrophoneControllerClient client)
@@ -247,13 +247,13 @@ namespace TrackingEngineBizApi
         }
 
         /// <summary>
-        /// Resets the status to UNKNOWN, then demotes it to STOPPED if the camera fails its test,
+        /// Resets the status to Inactive, then demotes it to NotConnected if the camera fails its test,
         /// or if there is no microphone client or it is unreachable. The mapping reload below may
         /// then refine the status further.
         /// </summary>
         private void InitializeTrackingEngineStatus()
         {
-            TrackingEngineStatus = CameraTrackingStatus.UNKNOWN;
+            TrackingEngineStatus = CameraTrackingStatus.Inactive;
 
             var cameraStatus = _cameraClient.TestIpAddress(_cameraClient.IpAddress);
             var isMicOnline = false;
@@ -264,10 +264,10 @@ namespace TrackingEngineBizApi
             }
 
             // Checks if camera and mic IP addresses are valid
-            if (cameraStatus != CameraControllerStatusCode.Ok ||
+            if (cameraStatus != CameraControllerStatusCode.CameraIpAddressReachable ||
                 (!isMicOnline))
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
             }
 
             ReloadMappingFileAndUpdateStatus();
@@ -275,13 +275,13 @@ namespace TrackingEngineBizApi
 
 
         /// <summary>
-        /// Refused while tracking is ACTIVE, because the algorithm's mappings would change under
-        /// live beam processing. STOPPED stays STOPPED. UNKNOWN and NOT_CALIBRATED swap depending
+        /// Refused while tracking is Active, because the algorithm's mappings would change under
+        /// live beam processing. NotConnected stays NotConnected. Inactive and NotCalibrated swap depending
         /// on whether the algorithm reports ready.
         /// </summary>
         public void ReloadMappingFileAndUpdateStatus()
         {
-            if (TrackingEngineStatus == CameraTrackingStatus.ACTIVE)
+            if (TrackingEngineStatus == CameraTrackingStatus.Active)
             {
                 throw new TrackingEngineException("Cannot reload mapping file while tracking is active");
             }
@@ -293,18 +293,18 @@ namespace TrackingEngineBizApi
 
             switch (TrackingEngineStatus)
             {
-                case CameraTrackingStatus.STOPPED:
+                case CameraTrackingStatus.NotConnected:
                     return;
-                case CameraTrackingStatus.NOT_CALIBRATED:
+                case CameraTrackingStatus.NotCalibrated:
                     if (_trackingAlgorithm.IsReady)
                     {
-                        TrackingEngineStatus = CameraTrackingStatus.UNKNOWN;
+                        TrackingEngineStatus = CameraTrackingStatus.Inactive;
                     }
                     break;
-                case CameraTrackingStatus.UNKNOWN:
+                case CameraTrackingStatus.Inactive:
                     if (!_trackingAlgorithm.IsReady)
                     {
-                        TrackingEngineStatus = CameraTrackingStatus.NOT_CALIBRATED;
+                        TrackingEngineStatus = CameraTrackingStatus.NotCalibrated;
                     }
                     break;
             }
@@ -312,25 +312,25 @@ namespace TrackingEngineBizApi
 
         /// <summary>
         /// Starts camera-auto tracking.
-        /// No-op if the CameraTrackingStatus is ACTIVE.
+        /// No-op if the CameraTrackingStatus is Active.
         /// </summary>
         public void Start()
         {
-            if (TrackingEngineStatus == CameraTrackingStatus.ACTIVE)
+            if (TrackingEngineStatus == CameraTrackingStatus.Active)
             {
                 return;
             }
 
             // The camera is checked before the microphone. An SSL mismatch gets its own message,
-            // but either failure leaves the engine STOPPED and throws ConnectionError.
+            // but either failure leaves the engine NotConnected and throws ConnectionError.
             var cameraStatus = _cameraClient.TestIpAddress(_cameraClient.IpAddress);
-            var hasValidIpAddy = cameraStatus == CameraControllerStatusCode.Ok;
+            var hasValidIpAddy = cameraStatus == CameraControllerStatusCode.CameraIpAddressReachable;
 
             if (!hasValidIpAddy)
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 
-                var cause = cameraStatus == CameraControllerStatusCode.SslCertificateMismatch ? 
+                var cause = cameraStatus == CameraControllerStatusCode.CameraHasInvalidCertificate ? 
                     "Camera has an invalid SSL certificate" : "Camera IP Address is invalid";
 
                 _logger.Warn("Tracking Engine cannot start: " + cause);
@@ -340,7 +340,7 @@ namespace TrackingEngineBizApi
 
             if (_microphoneClient is not null && !_microphoneClient.TestIpAddress(_microphoneClient.IpAddress))
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 _logger.Warn("Tracking Engine cannot start: Microphone IP Address is invalid");
                 throw new TrackingEngineException("Microphone IP Address is invalid",
                     TrackingEngineStatusCode.ConnectionError);
@@ -369,16 +369,16 @@ namespace TrackingEngineBizApi
             switch (_microphoneTypeModel)
             {
                 case MicrophoneTypeModel.Unknown:
-                    TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                    TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                     throw new TrackingEngineException($"Microphone model has not been selected");
-                case MicrophoneTypeModel.ShureMXAValue83:
+                case MicrophoneTypeModel.ShureMXA920:
                     StartShureMicrophoneTracking(presetZoneMappings);
                     break;
-                case MicrophoneTypeModel.MicA910f:
+                case MicrophoneTypeModel.FenlanixTeamConnectCeiling2:
                     StartFenlanixMicrophoneTracking(presetZoneMappings);
                     break;
                 default:
-                    TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                    TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                     throw new TrackingEngineException($"Microphone model {_microphoneTypeModel} is not yet supported.");
             }
         }
@@ -411,7 +411,7 @@ namespace TrackingEngineBizApi
             // Readiness is checked after the mappings were loaded in Start.
             if (!_trackingAlgorithm.IsReady)
             {
-                TrackingEngineStatus = CameraTrackingStatus.NOT_CALIBRATED;
+                TrackingEngineStatus = CameraTrackingStatus.NotCalibrated;
                 throw new TrackingEngineException("Tracking engine is not ready");
             }
 
@@ -422,20 +422,20 @@ namespace TrackingEngineBizApi
 
             try
             {
-                // The status becomes ACTIVE only after subscribing succeeds. If the client is
-                // null, the status becomes ACTIVE without a subscription.
+                // The status becomes Active only after subscribing succeeds. If the client is
+                // null, the status becomes Active without a subscription.
                 _microphoneClient?.SubscribeToBeamPositions(_processor!);
-                TrackingEngineStatus = CameraTrackingStatus.ACTIVE;
+                TrackingEngineStatus = CameraTrackingStatus.Active;
                 _logger.Info($"Camera tracking has started");
             }
             catch (SocketException e)
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 throw new TrackingEngineException(e.Message);
             }
             catch (InvalidOperationException e)
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 throw new TrackingEngineException(e.Message);
             }
         }
@@ -447,7 +447,7 @@ namespace TrackingEngineBizApi
         {
             if (!_trackingAlgorithm.IsReady)
             {
-                TrackingEngineStatus = CameraTrackingStatus.NOT_CALIBRATED;
+                TrackingEngineStatus = CameraTrackingStatus.NotCalibrated;
                 throw new TrackingEngineException("Tracking engine is not ready");
             }
 
@@ -457,17 +457,17 @@ namespace TrackingEngineBizApi
             try
             {
                 _microphoneClient?.SubscribeToBeamPositions(_processor!);
-                TrackingEngineStatus = CameraTrackingStatus.ACTIVE;
+                TrackingEngineStatus = CameraTrackingStatus.Active;
                 _logger.Info($"Camera tracking has started");
             }
             catch (SocketException e)
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 throw new TrackingEngineException(e.Message);
             }
             catch (InvalidOperationException e)
             {
-                TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+                TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 throw new TrackingEngineException(e.Message);
             }
         }
@@ -486,10 +486,10 @@ namespace TrackingEngineBizApi
         /// </summary>
         public void DisconnectFromProfile()
         {
-            // The status is set to STOPPED before the setup change. Clearing FilePath makes the
+            // The status is set to NotConnected before the setup change. Clearing FilePath makes the
             // profile reload find no file and return, and the Unknown model allows a null
             // microphone client.
-            TrackingEngineStatus = CameraTrackingStatus.STOPPED;
+            TrackingEngineStatus = CameraTrackingStatus.NotConnected;
             FilePath = "";
             SystemSetup = new Setup
             {
@@ -522,18 +522,18 @@ namespace TrackingEngineBizApi
         /// </summary>
         public void Stop()
         {
-            // Returns early only for UNKNOWN. Any other status, STOPPED included, unsubscribes and
-            // returns the engine to UNKNOWN.
-            if (TrackingEngineStatus == CameraTrackingStatus.UNKNOWN)
+            // Returns early only for Inactive. Any other status, NotConnected included, unsubscribes and
+            // returns the engine to Inactive.
+            if (TrackingEngineStatus == CameraTrackingStatus.Inactive)
             {
                 return;
             }
 
-            TrackingEngineStatus = CameraTrackingStatus.UNKNOWN;
+            TrackingEngineStatus = CameraTrackingStatus.Inactive;
 
             _microphoneClient?.UnsubscribeFromBeamPositions();
 
-            if (_microphoneTypeModel == MicrophoneTypeModel.MicA910f)
+            if (_microphoneTypeModel == MicrophoneTypeModel.FenlanixTeamConnectCeiling2)
             {
                 if (_microphoneClient is IFenlanixMicrophoneControllerClient client)
                     client.DeactivatePriorityZone();
@@ -668,7 +668,7 @@ namespace TrackingEngineBizApi
         }
         /// <summary>
         /// A missing or unreadable file leaves all current settings as they are. An unrecognised
-        /// microphone model name falls back to MicA910f.
+        /// microphone model name falls back to FenlanixTeamConnectCeiling2.
         /// </summary>
         private void ReloadProfileSettings(string path)
         {
@@ -689,12 +689,12 @@ namespace TrackingEngineBizApi
 
             if (!Enum.TryParse(profile.MicrophoneModel, out _microphoneTypeModel))
             {
-                _microphoneTypeModel = MicrophoneTypeModel.MicA910f;
+                _microphoneTypeModel = MicrophoneTypeModel.FenlanixTeamConnectCeiling2;
             }
 
             CreateMicrophoneClient();
 
-            // MicA910f, the fallback model, is expected to get a client from the factory. A model
+            // FenlanixTeamConnectCeiling2, the fallback model, is expected to get a client from the factory. A model
             // that parses to Unknown gives a null client and throws here.
             _microphoneClient!.IpAddress = profile.MicrophoneIpAddress;
             _cameraClient.IpAddress = profile.CameraIpAddress;

@@ -59,7 +59,7 @@ namespace TrackingEngineTrayApplication
             {
                 var configurationPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    @"ExampleVendor\PTZ Camera Audio Tracker\appsettings.json");
+                    @"Selnevel\PTZ Camera Audio Tracker\appsettings.json");
 
                 var configurationReader = new ConfigurationReader(configurationPath);
 

@@ -1,4 +1,3 @@
-using CameraAudioTrackingDtos.Dtos.Client.Sound;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json;
 using System.Dynamic;

@@ -69,9 +69,9 @@ namespace TrackingEngineWebApi.Controllers
             errorMsg = CheckMicrophoneIpConnectivity(setup.MicIpAddress, setup.MicrophoneType);
             errorMsg = CheckCameraIpConnectivity(setup.CameraIpAddress, errorMsg);
 
-            // NoAudio gets past the checks but is never saved; it falls through to the NotFound
+            // Unknown gets past the checks but is never saved; it falls through to the NotFound
             // reply below.
-            if (errorMsg == "" && setup.MicrophoneType != MicrophoneTypeModel.NoAudio)
+            if (errorMsg == "" && setup.MicrophoneType != MicrophoneTypeModel.Unknown)
             {
                 RoomProfile profile = new RoomProfile
                 {
@@ -118,7 +118,7 @@ namespace TrackingEngineWebApi.Controllers
                 return Ok(true);
             }
             _logger.Warn(errorMsg);
-            // An empty message here means only that the microphone type was NoAudio.
+            // An empty message here means only that the microphone type was Unknown.
             return NotFound(errorMsg);
         }
 
@@ -263,7 +263,7 @@ namespace TrackingEngineWebApi.Controllers
             errorMsg = CheckMicrophoneIpConnectivity(updatedSetup.MicIpAddress, updatedSetup.MicrophoneType);
             errorMsg = CheckCameraIpConnectivity(updatedSetup.CameraIpAddress, errorMsg);
 
-            if (errorMsg == "" && updatedSetup.MicrophoneType != MicrophoneTypeModel.NoAudio)
+            if (errorMsg == "" && updatedSetup.MicrophoneType != MicrophoneTypeModel.Unknown)
             {
                 try
                 {

@@ -248,7 +248,7 @@ namespace TrackingEngineWebApi.Helpers
                 Name = "Default Profile",
                 CameraIpAddress = cameraIpAddress.ToString(),
                 MicrophoneIpAddress = micIpAddress.ToString(),
-                MicrophoneModel = MicrophoneTypeModel.TTT.ToString(),
+                MicrophoneModel = MicrophoneTypeModel.FenlanixTeamConnectCeiling2.ToString(),
                 CalibrationData = calibrationData
             };
             ParseAppSettingsConfig(jsonObj, roomProfile);

@@ -89,7 +89,7 @@ namespace TrackingEngineWebApi.Services
                     }
                     else if (!forceLogin)
                     {
-                        throw new TrackingEngineAuthenticationException($"{newAuthorizationType} cannot log in as Operator is already logged in", TrackingEngineAuthenticationErrorCode.OperatorIsAlreadyLoggedIn);
+                        throw new TrackingEngineAuthenticationException($"{newAuthorizationType} cannot log in as Operator is already logged in", TrackingEngineAuthenticationErrorCode.ForcedLogoutOfOperatorIsRequired);
                     }
                     break;
 
@@ -97,8 +97,8 @@ namespace TrackingEngineWebApi.Services
                     if (!forceLogin)
                     {
                         var errorCode = CurrentAuthorizationType == AuthorizationType.Administrator
-                            ? TrackingEngineAuthenticationErrorCode.AdministratorIsAlreadyLoggedIn
-                            : TrackingEngineAuthenticationErrorCode.OperatorIsAlreadyLoggedIn;
+                            ? TrackingEngineAuthenticationErrorCode.ForcedLogoutOfAdministratorIsRequired
+                            : TrackingEngineAuthenticationErrorCode.ForcedLogoutOfOperatorIsRequired;
                         throw new TrackingEngineAuthenticationException($"{newAuthorizationType} cannot log in as {CurrentAuthorizationType} is already logged in", errorCode);
                     }
                     break;
@@ -114,7 +114,7 @@ namespace TrackingEngineWebApi.Services
 
             if (passwordComponents.Length != 3)
             {
-                throw new TrackingEngineAuthenticationException("Internal error", TrackingEngineAuthenticationErrorCode.Unknown);
+                throw new TrackingEngineAuthenticationException("Internal error", TrackingEngineAuthenticationErrorCode.InternalError);
             }
 
             var iteration = int.Parse(passwordComponents[0]);
@@ -125,7 +125,7 @@ namespace TrackingEngineWebApi.Services
 
             if (derivedKey != key)
             {
-                throw new TrackingEngineAuthenticationException("Your credential does not match. Please try again", TrackingEngineAuthenticationErrorCode.InvalidCredential);
+                throw new TrackingEngineAuthenticationException("Your credential does not match. Please try again", TrackingEngineAuthenticationErrorCode.IncorrectPassword);
             }
         }
 

@@ -1,0 +1,53 @@
+using System.Security.Authentication;
+using CameraController;
+using Xunit;
+
+namespace TrackingEngine.Tests
+{
+    public class CameraControllerTests
+    {
+        private readonly CameraHandler _handler = new();
+        private readonly SelnevelPtzCameraClient _camera;
+
+        public CameraControllerTests()
+        {
+            _camera = new SelnevelPtzCameraClient(new HttpClient(_handler), TempFolder.Config(("CameraIpAddress", "127.0.0.2")));
+        }
+
+        [Fact]
+        public async Task ListsPresetsAndMovesBetweenThemAtTheSetSpeed()
+        {
+            _camera.CameraSpeed = 40;
+
+            var presets = await _camera.GetPresets();
+            await _camera.MoveToPreset(3);
+
+            Assert.Equal(new[] { "Home", "Desk", "Door" }, presets.Select(p => p.Name));
+            Assert.Equal(3, await _camera.GetCurrentPreset());
+            Assert.Contains("POST http://127.0.0.2/presets/3/move?speed=40", _handler.Requests);
+        }
+
+        [Fact]
+        public async Task RefusedAndFailedRequestsBecomeCameraControllerExceptions()
+        {
+            await Assert.ThrowsAsync<CameraControllerException>(() => _camera.MoveToPreset(9));
+
+            _handler.Failure = new HttpRequestException("connection refused");
+            Assert.Throws<CameraControllerException>(() => _camera.Initialise());
+        }
+
+        [Fact]
+        public void TestIpAddressTellsReachableUnreachableAndInvalidCertificateApart()
+        {
+            Assert.Equal(CameraControllerStatusCode.CameraIpAddressReachable, _camera.TestIpAddress("127.0.0.4"));
+            Assert.Equal(CameraControllerStatusCode.CameraIpAddressUnreachable, _camera.TestIpAddress(" "));
+            Assert.Equal(new[] { "GET http://127.0.0.4/presets" }, _handler.Requests);
+
+            _handler.Failure = new HttpRequestException("handshake failed", new AuthenticationException());
+            Assert.Equal(CameraControllerStatusCode.CameraHasInvalidCertificate, _camera.TestIpAddress("127.0.0.4"));
+
+            _handler.Failure = new HttpRequestException("connection refused");
+            Assert.Equal(CameraControllerStatusCode.CameraIpAddressUnreachable, _camera.TestIpAddress("127.0.0.4"));
+        }
+    }
+}
