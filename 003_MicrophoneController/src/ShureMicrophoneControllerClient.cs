@@ -102,11 +102,11 @@ namespace MicrophoneController
         }
 
         /// <summary>
-        /// Throws if no subscription was ever created.
+        /// Does nothing if no subscription was ever created.
         /// </summary>
         public void UnsubscribeFromBeamPositions()
         {   
-            _talkerPositionSubscription!.Unsubscribe();
+            _talkerPositionSubscription?.Unsubscribe();
         }
     }
 

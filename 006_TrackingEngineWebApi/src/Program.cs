@@ -199,6 +199,9 @@ namespace TrackingEngineWebApi
                 _logger.Error(ex);
             }
 
+            // The settings file may have been rewritten above; the engine must see it as it is now.
+            ((IConfigurationRoot)app.Configuration).Reload();
+
             try
             {
                 _logger.Info("Camera audio tracking app has started");

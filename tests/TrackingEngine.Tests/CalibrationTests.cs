@@ -19,11 +19,11 @@ namespace TrackingEngine.Tests
             {
                 Name = "Room",
                 MicrophoneModel = "FenlanixTeamConnectCeiling2",
-                MicrophoneIpAddress = "127.0.0.3",
-                CameraIpAddress = "127.0.0.2",
+                MicrophoneIpAddress = "127.0.0.1",
+                CameraIpAddress = "127.0.0.1",
                 CalibrationData = { new PresetZoneMapping { Id = 3, MinAzimuthBoundary = 200, MaxAzimuthBoundary = 250, AzimuthData = { 200, 250 } } }
             });
-            var config = TempFolder.Config(("PresetZoneMappingFilePath", _profilePath), ("CameraIpAddress", "127.0.0.2"));
+            var config = TempFolder.Config(("PresetZoneMappingFilePath", _profilePath), ("CameraIpAddress", "127.0.0.1"));
             _calibration = new Calibration(new PresetZoneMappingFileLoader(config), new MicrophoneFactory(_microphone),
                 new SelnevelPtzCameraClient(new HttpClient(_camera), config), config)
             {
@@ -48,13 +48,13 @@ namespace TrackingEngine.Tests
             _calibration.Stop();
             _calibration.SaveCalibrationData();
 
-            Assert.Equal("127.0.0.3", _microphone.IpAddress);
+            Assert.Equal("127.0.0.1", _microphone.IpAddress);
             Assert.Equal(new[] { "subscribe", "unsubscribe" }, _microphone.Calls);
             var preset = Stored(2);
             Assert.Equal((40, 55), (preset.MinAzimuthBoundary, preset.MaxAzimuthBoundary));
             Assert.Equal(new[] { 40, 55, 47 }, preset.AzimuthData);
             Assert.Equal(250, Stored(3).MaxAzimuthBoundary);
-            Assert.Equal("127.0.0.3", _folder.ReadProfile(_profilePath).MicrophoneIpAddress);
+            Assert.Equal("127.0.0.1", _folder.ReadProfile(_profilePath).MicrophoneIpAddress);
         }
 
         [Fact]

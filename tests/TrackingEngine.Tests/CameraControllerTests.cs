@@ -11,7 +11,7 @@ namespace TrackingEngine.Tests
 
         public CameraControllerTests()
         {
-            _camera = new SelnevelPtzCameraClient(new HttpClient(_handler), TempFolder.Config(("CameraIpAddress", "127.0.0.2")));
+            _camera = new SelnevelPtzCameraClient(new HttpClient(_handler), TempFolder.Config(("CameraIpAddress", "127.0.0.1")));
         }
 
         [Fact]
@@ -24,7 +24,7 @@ namespace TrackingEngine.Tests
 
             Assert.Equal(new[] { "Home", "Desk", "Door" }, presets.Select(p => p.Name));
             Assert.Equal(3, await _camera.GetCurrentPreset());
-            Assert.Contains("POST http://127.0.0.2/presets/3/move?speed=40", _handler.Requests);
+            Assert.Contains("POST http://127.0.0.1/presets/3/move?speed=40", _handler.Requests);
         }
 
         [Fact]
@@ -39,15 +39,15 @@ namespace TrackingEngine.Tests
         [Fact]
         public void TestIpAddressTellsReachableUnreachableAndInvalidCertificateApart()
         {
-            Assert.Equal(CameraControllerStatusCode.CameraIpAddressReachable, _camera.TestIpAddress("127.0.0.4"));
+            Assert.Equal(CameraControllerStatusCode.CameraIpAddressReachable, _camera.TestIpAddress("localhost"));
             Assert.Equal(CameraControllerStatusCode.CameraIpAddressUnreachable, _camera.TestIpAddress(" "));
-            Assert.Equal(new[] { "GET http://127.0.0.4/presets" }, _handler.Requests);
+            Assert.Equal(new[] { "GET http://localhost/presets" }, _handler.Requests);
 
             _handler.Failure = new HttpRequestException("handshake failed", new AuthenticationException());
-            Assert.Equal(CameraControllerStatusCode.CameraHasInvalidCertificate, _camera.TestIpAddress("127.0.0.4"));
+            Assert.Equal(CameraControllerStatusCode.CameraHasInvalidCertificate, _camera.TestIpAddress("localhost"));
 
             _handler.Failure = new HttpRequestException("connection refused");
-            Assert.Equal(CameraControllerStatusCode.CameraIpAddressUnreachable, _camera.TestIpAddress("127.0.0.4"));
+            Assert.Equal(CameraControllerStatusCode.CameraIpAddressUnreachable, _camera.TestIpAddress("localhost"));
         }
     }
 }
