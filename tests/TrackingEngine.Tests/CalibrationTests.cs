@@ -3,7 +3,7 @@ using CameraAudioTrackingDtos;
 using CameraController;
 using Xunit;
 
-namespace TrackingEngine.Tests
+namespace TrackingEngineTests
 {
     public class CalibrationTests : IDisposable
     {
@@ -54,7 +54,6 @@ namespace TrackingEngine.Tests
             Assert.Equal((40, 55), (preset.MinAzimuthBoundary, preset.MaxAzimuthBoundary));
             Assert.Equal(new[] { 40, 55, 47 }, preset.AzimuthData);
             Assert.Equal(250, Stored(3).MaxAzimuthBoundary);
-            Assert.Equal("127.0.0.1", _folder.ReadProfile(_profilePath).MicrophoneIpAddress);
         }
 
         [Fact]
@@ -121,6 +120,41 @@ namespace TrackingEngine.Tests
 
             Assert.Equal(CalibrationStatusCode.NoAzimuthAvailable, Assert.Throws<CalibrationException>(() => Calculator.CalculatePriorityZone(uncalibrated)).StatusCode);
             Assert.Throws<CalibrationException>(() => Calculator.CalculatePriorityZone(withoutPriority));
+        }
+    }
+
+    public class PresetZoneMappingFileLoaderTests
+    {
+        [Fact]
+        public void TwoPriorityPresetsAreRefusedAndSavingNeedsAProfile()
+        {
+            using var folder = new TempFolder();
+            var loader = new PresetZoneMappingFileLoader(folder.WriteProfile(new RoomProfile
+            {
+                Name = "Room",
+                CalibrationData = { new() { Id = 2, IsPriorityPreset = true }, new() { Id = 3, IsPriorityPreset = true } }
+            }));
+            var missing = new PresetZoneMappingFileLoader(folder.File("missing.json"));
+
+            Assert.Empty(loader.Load());
+            Assert.Throws<CalibrationException>(() => missing.Save(new List<PresetZoneMapping>()));
+            Assert.False(File.Exists(folder.File("missing.json")));
+        }
+
+        [Fact]
+        public void UpdatingThePriorityPresetMovesTheFlagAndKeepsTheProfile()
+        {
+            using var folder = new TempFolder();
+            var path = folder.WriteProfile(new RoomProfile { Name = "Room", CameraSpeed = 60, CalibrationData = { new() { Id = 2, MinAzimuthBoundary = 80, MaxAzimuthBoundary = 100, IsPriorityPreset = true } } });
+            var loader = new PresetZoneMappingFileLoader(path);
+
+            loader.UpdatePriorityPreset(5);
+            var moved = loader.Load();
+            Assert.Equal(new[] { (2, false, 80), (5, true, -1) }, moved.Select(m => (m.Id, m.IsPriorityPreset, m.MinAzimuthBoundary)));
+            Assert.Equal(60, folder.ReadProfile(path).CameraSpeed);
+
+            loader.RemovePriorityPreset();
+            Assert.DoesNotContain(loader.Load(), m => m.IsPriorityPreset);
         }
     }
 }

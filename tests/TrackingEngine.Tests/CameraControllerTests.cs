@@ -2,7 +2,7 @@ using System.Security.Authentication;
 using CameraController;
 using Xunit;
 
-namespace TrackingEngine.Tests
+namespace TrackingEngineTests
 {
     public class CameraControllerTests
     {
