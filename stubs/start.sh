@@ -36,8 +36,9 @@ fi
 # The tray: Debian's Mono runs it; Xvfb and trayer give its icon a screen and a system tray.
 command -v mono Xvfb trayer xdotool >/dev/null || { apt-get update && apt-get install -y mono-complete xvfb trayer xdotool; }
 dotnet build -c Release "$here/../005_TrackingEngineTrayApplication" >/dev/null
-# Stand-ins for the tray's Windows paths, which Mono takes literally: it starts .\TrackingEngineWebApi.exe in the folder .\, reads the service's settings file as the
-# single name ...Tracker\appsettings.json, and opens the page by running its URL as a relative path.
+# Stand-ins for the tray's Windows paths, which Mono takes literally: it starts
+# .\TrackingEngineWebApi.exe in the folder .\, reads the service's settings file as the single name
+# ...Tracker\appsettings.json, and opens the page by running its URL as a relative path.
 ln -sfn TrackingEngineWebApi ".\\TrackingEngineWebApi.exe"
 ln -sfn TrackingEngineWebApi TrackingEngineWebApi.exe
 ln -sfn . ".\\"
