@@ -42,11 +42,6 @@ namespace TrackingEngineTests
             }
             return Task.FromResult(response);
         }
-
-        public List<string> Moves()
-        {
-            lock (Requests) return Requests.Where(r => r.Contains("/move")).ToList();
-        }
     }
 
     /// <summary>
