@@ -126,18 +126,26 @@ namespace TrackingEngineTests
     public class PresetZoneMappingFileLoaderTests
     {
         [Fact]
-        public void TwoPriorityPresetsAreRefusedAndSavingNeedsAProfile()
+        public void TwoPriorityPresetsAreRefusedUntilThePriorityPresetIsSetOrRemovedAndSavingNeedsAProfile()
         {
             using var folder = new TempFolder();
-            var loader = new PresetZoneMappingFileLoader(folder.WriteProfile(new RoomProfile
+            string TwoPriorityPresets() => folder.WriteProfile(new RoomProfile
             {
                 Name = "Room",
                 CalibrationData = { new() { Id = 2, IsPriorityPreset = true }, new() { Id = 3, IsPriorityPreset = true } }
-            }));
+            });
+            var loader = new PresetZoneMappingFileLoader(TwoPriorityPresets());
             var missing = new PresetZoneMappingFileLoader(folder.File("missing.json"));
 
             Assert.Empty(loader.Load());
+            loader.UpdatePriorityPreset(3);
+            Assert.Equal(new[] { (2, false), (3, true) }, loader.Load().Select(m => (m.Id, m.IsPriorityPreset)));
+            TwoPriorityPresets();
+            loader.RemovePriorityPreset();
+            Assert.Equal(new[] { (2, false), (3, false) }, loader.Load().Select(m => (m.Id, m.IsPriorityPreset)));
+
             Assert.Throws<CalibrationException>(() => missing.Save(new List<PresetZoneMapping>()));
+            Assert.Throws<CalibrationException>(() => missing.UpdatePriorityPreset(2));
             Assert.False(File.Exists(folder.File("missing.json")));
         }
 

@@ -95,17 +95,17 @@ namespace CalibrationApi
 
         public void UpdatePriorityPreset(int preset)
         {
-            List<PresetZoneMapping> presetZoneList = Load();
+            List<PresetZoneMapping> presetZoneList = LoadStoredMappings();
 
             PresetZoneMapping priorityPreset = presetZoneList.FirstOrDefault(p => p.IsPriorityPreset);
             if (priorityPreset != null)
             {
-                // Already the priority preset, so nothing is rewritten.
-                if(priorityPreset.Id == preset)
+                // Already the only priority preset, so nothing is rewritten.
+                if(priorityPreset.Id == preset && presetZoneList.Count(p => p.IsPriorityPreset) == 1)
                     return;
 
-                // Clear current priority preset
-                priorityPreset.IsPriorityPreset = false;
+                // Clear current priority presets
+                presetZoneList.ForEach(p => p.IsPriorityPreset = false);
             }
 
             // Find or create new preset
@@ -119,19 +119,35 @@ namespace CalibrationApi
 
             // Set new priority preset
             newPriorityPreset.IsPriorityPreset = true;
-            // Load returns an empty list on failure, so saving here replaces the stored mappings
-            // with only the changed ones.
             Save(presetZoneList);
         }
 
         public void RemovePriorityPreset()
         {
-            List<PresetZoneMapping> presetZoneList = Load();
+            List<PresetZoneMapping> presetZoneList = LoadStoredMappings();
 
             // Saves even when nothing was flagged, so the file is always rewritten.
             presetZoneList.ForEach(p => p.IsPriorityPreset = false);
 
             Save(presetZoneList);
+        }
+
+        /// <summary>
+        /// The mappings as stored, more than one priority preset included, for a change that is
+        /// saved back; unlike Load, a profile that cannot be read throws, as in Save.
+        /// </summary>
+        private List<PresetZoneMapping> LoadStoredMappings()
+        {
+            try
+            {
+                using var reader = new StreamReader(FilePath);
+                return JsonConvert.DeserializeObject<RoomProfile>(reader.ReadToEnd())!.CalibrationData;
+            }
+            catch
+            {
+                _logger.Error("Room profile is not found. " + FilePath);
+                throw new CalibrationException("Room profile is not found.");
+            }
         }
 
         private PresetZoneMapping CreateEmptyPreset(int preset)
