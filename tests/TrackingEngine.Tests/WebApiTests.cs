@@ -76,6 +76,12 @@ namespace TrackingEngineTests
 
             authenticator.Login(User("administrator", "Administrator1"), false);
             Assert.Equal(TrackingEngineAuthenticationErrorCode.Unauthorized, Refusal(() => authenticator.Login(User("operator", "Operator1"), true)));
+
+            var expiring = new Authenticator(Settings(), TimeSpan.FromMilliseconds(1));
+            expiring.Login(User("administrator", "Administrator1"), false);
+            Thread.Sleep(20);
+            expiring.Login(User("operator", "Operator1"), false);
+            Assert.Equal(AuthorizationType.Operator, expiring.CurrentAuthorizationType);
         }
 
         [Fact]

@@ -93,6 +93,7 @@ namespace TrackingEngineWebApi.Controllers
             catch (Exception ex)
             {
                 _logger.Error(ex.Message);
+                throw;
             }
         }
 

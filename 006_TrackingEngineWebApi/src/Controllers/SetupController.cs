@@ -113,8 +113,16 @@ namespace TrackingEngineWebApi.Controllers
                 _trackingEngine.FilePath = roomProfilePath;
                 _trackingEngine.SystemSetup = setup;
                 // Status is refreshed last, after the engine has both the new file path and the
-                // new setup.
-                UpdateTrackingEngineStatus();
+                // new setup. An engine error passed on from it is answered as SelectRoomProfile does.
+                try
+                {
+                    UpdateTrackingEngineStatus();
+                }
+                catch (TrackingEngineException e)
+                {
+                    _logger.Error("Tracking engine error during CreateRoomProfile: " + e.Message);
+                    return Conflict(e.Message);
+                }
                 return Ok(true);
             }
             _logger.Warn(errorMsg);

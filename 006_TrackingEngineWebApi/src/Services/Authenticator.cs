@@ -54,7 +54,8 @@ namespace TrackingEngineWebApi.Services
 
             newAuthorizationType = (credential.UserName.ToLower() == AdministratorUsername) ? AuthorizationType.Administrator : AuthorizationType.Operator;
 
-            if (CurrentAuthorizationType != AuthorizationType.Unauthorized)
+            // A session whose token has expired no longer holds back a new login.
+            if (CurrentAuthorizationType != AuthorizationType.Unauthorized && _tokenExpiryTime >= DateTime.Now)
             {
                 try
                 {
