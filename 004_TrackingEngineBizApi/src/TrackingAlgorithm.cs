@@ -71,6 +71,8 @@ namespace TrackingEngineBizApi
                 return;
             }
 
+            // A reload without a priority preset clears the one an earlier list named.
+            _priorityPreset = -1;
             if (_presetZoneMappings.Exists(p => p.IsPriorityPreset))
             {
                 _priorityPreset = _presetZoneMappings.Single(p => p.IsPriorityPreset).Id;
@@ -111,8 +113,10 @@ namespace TrackingEngineBizApi
                 }
 
                 // If user sets window size less than 200 milliseconds this means the window is disabled
+                // and no samples are kept in it
                 if (CameraMoveDelay < MinWindowSize)
                 {
+                    _presetInfosInTimedWindow.Clear();
                     if (newPresetByType != CurrentPreset)
                     {
                         CurrentPreset = newPresetByType;

@@ -694,9 +694,9 @@ namespace TrackingEngineBizApi
 
             CreateMicrophoneClient();
 
-            // FenlanixTeamConnectCeiling2, the fallback model, is expected to get a client from the factory. A model
-            // that parses to Unknown gives a null client and throws here.
-            _microphoneClient!.IpAddress = profile.MicrophoneIpAddress;
+            // A model that parses to Unknown gives a null client, which has no address to set.
+            if (_microphoneClient != null)
+                _microphoneClient.IpAddress = profile.MicrophoneIpAddress;
             _cameraClient.IpAddress = profile.CameraIpAddress;
 
             // Populating the in-memory runtime setup variables

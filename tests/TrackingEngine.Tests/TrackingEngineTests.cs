@@ -57,6 +57,11 @@ namespace TrackingEngineTests
                 Assert.Equal(CameraTrackingStatus.NotCalibrated, uncalibrated.Engine.TrackingEngineStatus);
             }
 
+            using (var unknown = new EngineRig(new MicrophoneFactory(microphone), p => p.MicrophoneModel = "Unknown"))
+            {
+                Assert.Equal(CameraTrackingStatus.NotConnected, unknown.Engine.TrackingEngineStatus);
+            }
+
             microphone.Reachable = false;
             using var unreachable = new EngineRig(new MicrophoneFactory(microphone));
             Assert.Equal(CameraTrackingStatus.NotConnected, unreachable.Engine.TrackingEngineStatus);
@@ -150,6 +155,26 @@ namespace TrackingEngineTests
             Assert.True(algorithm.ShouldMoveCameraToCurrentPreset(Beam(30, 0.9)));
             Assert.Equal(3, algorithm.PriorityPreset);
             Assert.Equal(3, algorithm.CurrentPreset);
+
+            algorithm.LoadPresetZoneMappings(new List<PresetZoneMapping> { Zone(2, 10, 60), Zone(3, 100, 150) });
+            algorithm.CurrentPreset = 2;
+            algorithm.ShouldMoveCameraToCurrentPreset(Beam(120, 2));
+            algorithm.ShouldMoveCameraToCurrentPreset(Beam(30, 2.3));
+            Assert.False(algorithm.ShouldMoveCameraToCurrentPreset(Beam(30, 2.9)));
+        }
+
+        [Fact]
+        public void ADisabledWindowMovesAtOnceAndKeepsNoSamplesForALaterWindow()
+        {
+            var algorithm = Ready(Zone(2, 10, 60), Zone(3, 100, 150));
+            algorithm.CurrentPreset = 2;
+
+            Assert.True(algorithm.ShouldMoveCameraToCurrentPreset(Beam(120, 0)));
+            Assert.False(algorithm.ShouldMoveCameraToCurrentPreset(Beam(120, 0.5)));
+            Assert.True(algorithm.ShouldMoveCameraToCurrentPreset(Beam(30, 0.9)));
+            algorithm.CameraMoveDelay = 1000;
+            Assert.False(algorithm.ShouldMoveCameraToCurrentPreset(Beam(30, 1.0)));
+            Assert.Equal(2, algorithm.CurrentPreset);
         }
     }
 }
