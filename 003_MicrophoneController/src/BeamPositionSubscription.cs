@@ -71,9 +71,9 @@ namespace MicrophoneController
                 var ssc = "";
                 try
                 {
-                    // Blocks until a datagram arrives, so Cancel takes effect only after the next
-                    // message is received.
-                    var udpReceiveResult = _client.ReceiveAsync().Result;
+                    // Waits for the next datagram or for Cancel, whichever comes first, so a
+                    // device that has gone quiet does not hold the loop.
+                    var udpReceiveResult = _client.ReceiveAsync().WaitAsync(_tokenSource.Token).GetAwaiter().GetResult();
                     ssc = System.Text.Encoding.Default.GetString(udpReceiveResult.Buffer);
                     // Drops a message that arrived after Cancel, so no reading reaches the
                     // processor once cancellation was requested.
@@ -86,7 +86,7 @@ namespace MicrophoneController
                     if (SscMessageParser.IsSscSubscriptionTerminationResponse<Beam>(ssc))
                     {
                         _logger.Info("subscription to beam position has been terminated");
-                        _pingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        _pingTimer.Dispose();
                         // Returns rather than breaks, so no cancellation message is sent for a
                         // subscription the device already ended.
                         return;
@@ -123,6 +123,10 @@ namespace MicrophoneController
                     // order.
                     processor.Invoke(timedAngle).Wait();
                 }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.Error("Unknown SSC message: " + ssc + ", exception message: " + ex.Message);
@@ -138,7 +142,7 @@ namespace MicrophoneController
         {
             try
             {
-                _pingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _pingTimer.Dispose();
                 var packet = SscMessageCreator.CreateSscBeamAndPeakSubscriptionCancellationMessage();
                 Send(packet);
                 _logger.Info("cancelled subscription to beam position");
@@ -199,9 +203,14 @@ namespace MicrophoneController
             );
         }
 
+        /// <summary>
+        /// Also stops the ping, which a subscription cancelled before its loop started would
+        /// otherwise keep sending.
+        /// </summary>
         public void Cancel()
         {
             _tokenSource.Cancel();
+            _pingTimer.Dispose();
         }
     }
 }

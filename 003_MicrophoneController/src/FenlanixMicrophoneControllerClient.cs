@@ -123,12 +123,13 @@ namespace MicrophoneController
             }
             try
             {
+                _udpClient?.Dispose();
                 _udpClient = _udpClientFactory.CreateUdpClient();
                 _udpClient.Connect(IpAddress, Port);
             }
             catch (Exception)
             {
-                _udpClient!.Dispose();
+                _udpClient?.Dispose();
                 throw new ArgumentException("Exception when connecting UDP Client.");
             }
 

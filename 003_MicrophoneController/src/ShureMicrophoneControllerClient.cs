@@ -81,11 +81,13 @@ namespace MicrophoneController
         }
 
         /// <summary>
-        /// The connection is made before the try, so a connect failure throws to the caller. A
-        /// failure to subscribe is only logged and the connection is closed.
+        /// An earlier subscription is ended first. The connection is made before the try, so a
+        /// connect failure throws to the caller. A failure to subscribe is only logged and the
+        /// connection is closed.
         /// </summary>
         public void SubscribeToBeamPositions(IMicrophoneControllerClient.ProcessBeamPosition processor)
         {
+            _talkerPositionSubscription?.Unsubscribe();
             var tcpClient = _tcpClientFactory.CreateTcpClient();
             tcpClient.Connect(IpAddress, Port);
             try
@@ -112,7 +114,7 @@ namespace MicrophoneController
 
     /// <summary>
     /// Sets the talker position and RMS report rates on the device, then reads the reports on a
-    /// background task until cancelled or the connection fails.
+    /// background task until cancelled or the connection fails or is closed.
     /// </summary>
     public class ShureTalkerPositionSubscription : IDisposable
     {
@@ -201,6 +203,11 @@ namespace MicrophoneController
                 try
                 {
                     var concatenatedMessages = _tcpClient.Receive();
+                    // No bytes means the microphone closed the connection.
+                    if (concatenatedMessages.Length == 0)
+                    {
+                        break;
+                    }
                     var separateMessages = ShureMessageParser.MessageSeparator(concatenatedMessages);
                     var talkerPositions = ShureMessageParser.ParseSampleTalkerPositions(separateMessages);
                     foreach (var talkerPosition in talkerPositions)

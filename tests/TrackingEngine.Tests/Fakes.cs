@@ -102,7 +102,7 @@ namespace TrackingEngineTests
 
     /// <summary>
     /// A Fenlanix microphone behind IUdpClient: answers a beam query with a beam, echoes every other
-    /// request as its confirmation, and streams the datagrams the test queues, pings when idle.
+    /// request as its confirmation, and streams the datagrams the test queues, nothing when idle.
     /// </summary>
     public class FenlanixDevice : IUdpClientFactory
     {
@@ -135,9 +135,8 @@ namespace TrackingEngineTests
 
             public byte[] Receive() => Encoding.Default.GetBytes(_replies.Dequeue());
 
-            public Task<UdpReceiveResult> ReceiveAsync() => Task.FromResult(new UdpReceiveResult(
-                Encoding.Default.GetBytes(_device._stream.TryTake(out var message, 50) ? message : "{\"osc\":{\"ping\":[]}}"),
-                new IPEndPoint(IPAddress.Loopback, FenlanixMicrophoneControllerClient.Port)));
+            public Task<UdpReceiveResult> ReceiveAsync() => Task.Run(() => new UdpReceiveResult(
+                Encoding.Default.GetBytes(_device._stream.Take()), new IPEndPoint(IPAddress.Loopback, FenlanixMicrophoneControllerClient.Port)));
 
             public void Dispose() { }
         }

@@ -35,6 +35,26 @@ namespace TrackingEngineTests
         }
 
         [Fact]
+        public async Task AShureSubscriptionEndsWhenTheMicrophoneClosesAndWhenItIsReplaced()
+        {
+            var closed = new ShureDevice();
+            closed.Send("");
+            var subscription = new ShureTalkerPositionSubscription(_ => Task.CompletedTask, closed, 200);
+            await Task.Run(subscription.TalkerPositionSubscriptionHandler).WaitAsync(TimeSpan.FromSeconds(5));
+
+            var device = new ShureDevice();
+            var client = new ShureMicrophoneControllerClient(device, "127.0.0.1");
+            client.SubscribeToBeamPositions(_ => Task.CompletedTask);
+            client.SubscribeToBeamPositions(_ => Task.CompletedTask);
+            Assert.Equal(new[]
+            {
+                "< SET TALKER_POSITION_RATE 200 >", "< SET METER_RATE 200 >", "< SET TALKER_POSITION_RATE 0 >", "< SET METER_RATE 0 >",
+                "< SET TALKER_POSITION_RATE 200 >", "< SET METER_RATE 200 >"
+            }, device.Received);
+            client.UnsubscribeFromBeamPositions();
+        }
+
+        [Fact]
         public void FenlanixAddressTestNeedsAnAddressAndABeamAnswer()
         {
             var device = new FenlanixDevice();
@@ -69,7 +89,7 @@ namespace TrackingEngineTests
             Assert.False(SscMessageParser.IsBeamSubscriptionConfirmationResponse(Subscription.Replace("\"azimuth\":null", "\"azimuth\":90")));
             Assert.False(SscMessageParser.IsBeamSubscriptionConfirmationResponse("{\"m\":{\"beam\":{\"azimuth\":90}}}"));
 
-            const string termination = "{\"osc\":{\"error\":[{\"m\":{\"beam\":{\"azimuth\":[310,{\"desc\":\"subscription terminates\"}]}}}]}}";
+            const string termination = "{\"osc\":{\"state\":{\"error\":[201,{\"subscribe\":{\"beam\":{\"azimuth\":[310,{\"address\":\"/audio/beamsteering\",\"desc\":\"subscription terminates\"}]}}}]}}}";
             Assert.True(SscMessageParser.IsSscSubscriptionTerminationResponse<Beam>(termination));
             Assert.True(SscMessageParser.IsSscSubscriptionTerminationResponse<Beam>(termination.Replace("azimuth", "elevation")));
             Assert.False(SscMessageParser.IsSscSubscriptionTerminationResponse<Beam>(termination.Replace("310", "311")));

@@ -10,7 +10,7 @@ namespace TrackingEngineTests
     public class TrackingEngineTests
     {
         [Fact]
-        public void FenlanixBeamsMoveTheCameraToTheirPresetAndSilenceSendsItHome()
+        public async Task FenlanixBeamsMoveTheCameraToTheirPresetAndSilenceSendsItHome()
         {
             var device = new FenlanixDevice();
             using var rig = new EngineRig(new MicrophoneControllerFactory(new TcpClientFactory(), device, TempFolder.Config()));
@@ -24,7 +24,7 @@ namespace TrackingEngineTests
             rig.WaitForPreset(1);
             device.Talk(90, -20);
             rig.WaitForPreset(2);
-            rig.Engine.Stop();
+            await Task.Run(rig.Engine.Stop).WaitAsync(TimeSpan.FromSeconds(5));
 
             Assert.Contains("{\"audio\":{\"priority\":{\"zones\":[[10,25,200,230]],\"active\":[true],\"weights\":[2.3]}}}", device.Received);
             Assert.Contains("{\"audio\":{\"source_detection\":{\"threshold\":\"normal_room\"}}}", device.Received);

@@ -88,15 +88,14 @@ namespace MicrophoneController.SscMessages
         }
 
         /// <summary>
-        /// Returns true only for an "osc" error whose first element holds, under T's root address
-        /// and lowercased type name, an azimuth or elevation entry with code 310 and desc
-        /// "subscription terminates". Any other shape returns false, except invalid JSON.
+        /// Returns true only for an "osc"/"state" error whose body, after its error code, holds
+        /// under "subscribe" and T's lowercased type name an azimuth or elevation entry with code
+        /// 310 and desc "subscription terminates". Any other shape returns false, except invalid
+        /// JSON.
         /// </summary>
         public static bool IsSscSubscriptionTerminationResponse<T>(string response)
         {
             var jToken = JObject.Parse(response);
-
-            string address = GetRootAddress(typeof(T));
 
             //{"osc":{"state":{"error":[201,{"subscribe":{"beam":{"azimuth":[310,{"address":"/audio/beamsteering","desc":"subscription terminates"}]}}}]}}}
 
@@ -107,18 +106,15 @@ namespace MicrophoneController.SscMessages
                 return false;
             }
 
-            // "error" is read directly under "osc"; the sample above nests it under "state", and
-            // such a message yields false here.
-            var errorToken = oscToken["error"];
+            var errorToken = oscToken["state"]?["error"];
 
             if (errorToken == null)
             {
                 return false;
             }
 
-            // Only the first array element is inspected; the error code sits at element 0 of the
-            // property array, not of this one.
-            var errorRootToken = errorToken[0]?[address];
+            // Element 0 is the error code and element 1 the body, as in the sample above.
+            var errorRootToken = errorToken.SelectToken("[1].subscribe");
 
             if (errorRootToken == null)
             {
