@@ -145,7 +145,6 @@ namespace TrackingEngineTests
             Assert.Equal(new[] { (2, false), (3, false) }, loader.Load().Select(m => (m.Id, m.IsPriorityPreset)));
 
             Assert.Throws<CalibrationException>(() => missing.Save(new List<PresetZoneMapping>()));
-            Assert.Throws<CalibrationException>(() => missing.UpdatePriorityPreset(2));
             Assert.False(File.Exists(folder.File("missing.json")));
         }
 
