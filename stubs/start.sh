@@ -10,10 +10,10 @@
 set -euo pipefail
 mode="${1:?usage: stubs/start.sh service|tray}"
 here="$(cd "$(dirname "$0")" && pwd)"
-out="$here/../006_TrackingEngineWebApi/bin/Release/net10.0"
+out="$here/../TrackingEngineWebApi/bin/Release/net10.0"
 settings='/usr/share/Selnevel\PTZ Camera Audio Tracker'
 
-dotnet build -c Release "$here/../006_TrackingEngineWebApi" >/dev/null
+dotnet build -c Release "$here/../TrackingEngineWebApi" >/dev/null
 for stub in camera fenlanix shure; do dotnet build "$here/$stub.cs" >/dev/null; done
 
 # Program.cs takes its settings file from CommonApplicationData (/usr/share) and its page from a
@@ -35,7 +35,7 @@ fi
 
 # The tray: Debian's Mono runs it; Xvfb and trayer give its icon a screen and a system tray.
 command -v mono Xvfb trayer xdotool >/dev/null || { apt-get update && apt-get install -y mono-complete xvfb trayer xdotool; }
-dotnet build -c Release "$here/../005_TrackingEngineTrayApplication" >/dev/null
+dotnet build -c Release "$here/../TrackingEngineTrayApplication" >/dev/null
 # Stand-ins for the tray's Windows paths, which Mono takes literally: it starts
 # .\TrackingEngineWebApi.exe in the folder .\, reads the service's settings file as the single name
 # ...Tracker\appsettings.json, and opens the page by running its URL as a relative path.
@@ -61,4 +61,4 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 trayer --edge bottom --align right --widthtype request --height 32 --transparent false --tint 0xffffff &
 sleep 1
-ASPNETCORE_ENVIRONMENT=Production mono "$here/../005_TrackingEngineTrayApplication/bin/Release/net48/TrackingEngineTrayApplication.exe"
+ASPNETCORE_ENVIRONMENT=Production mono "$here/../TrackingEngineTrayApplication/bin/Release/net48/TrackingEngineTrayApplication.exe"
