@@ -324,9 +324,9 @@ namespace TrackingEngineBizApi
             // The camera is checked before the microphone. An SSL mismatch gets its own message,
             // but either failure leaves the engine NotConnected and throws ConnectionError.
             var cameraStatus = _cameraClient.TestIpAddress(_cameraClient.IpAddress);
-            var hasValidIpAddy = cameraStatus == CameraControllerStatusCode.CameraIpAddressReachable;
+            var hasValidIpAddress = cameraStatus == CameraControllerStatusCode.CameraIpAddressReachable;
 
-            if (!hasValidIpAddy)
+            if (!hasValidIpAddress)
             {
                 TrackingEngineStatus = CameraTrackingStatus.NotConnected;
                 
@@ -651,9 +651,7 @@ namespace TrackingEngineBizApi
                         {
                             _logger.Info($"Silence detected, moving to home preset");
                             await _cameraClient.MoveToPreset(HomePreset);
-                            // Must stay equal to HomePreset so the algorithm's idea of the camera
-                            // position matches the move just made.
-                            _trackingAlgorithm.CurrentPreset = 1;
+                            _trackingAlgorithm.CurrentPreset = HomePreset;
                             _isAtHomePreset = true;
                         }
                     }
