@@ -22,11 +22,11 @@ namespace TrackingEngineWebApi
 
         public static void Main(string[] args)
         {
-            var trayLauchArg = args.FirstOrDefault(a => a.Contains("/trayAppPid="));
+            var trayLaunchArg = args.FirstOrDefault(a => a.Contains("/trayAppPid="));
 
-            if (trayLauchArg != null)
+            if (trayLaunchArg != null)
             {
-                string processId = trayLauchArg.Split("/trayAppPid=")[1];
+                string processId = trayLaunchArg.Split("/trayAppPid=")[1];
                 int pid = int.Parse(processId);
 
                 // When tray application gets killed, kill the camera audio tracking app as well

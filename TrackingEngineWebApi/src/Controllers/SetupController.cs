@@ -54,8 +54,7 @@ namespace TrackingEngineWebApi.Controllers
         {
             if (IsProfileNameInvalid(setup.ProfileName))
             {
-                string errorProfileName = "Profile name is invalid";
-                return BadRequest(errorProfileName);
+                return BadRequest("Profile name is invalid");
             }
 
             string errorMsg = CheckIpAddressesFormat(setup.CameraIpAddress, setup.MicIpAddress);
@@ -160,8 +159,8 @@ namespace TrackingEngineWebApi.Controllers
                 }
 
                 // The profile file is the name plus ".json" inside the room profile directory.
-                string roomProfiePath = roomProfileName + ".json";
-                string roomProfileFilePath = Path.Combine(SettingsHelper.RoomProfileDirectory, roomProfiePath);
+                string roomProfileFileName = roomProfileName + ".json";
+                string roomProfileFilePath = Path.Combine(SettingsHelper.RoomProfileDirectory, roomProfileFileName);
 
                 // The full path must stay under the profile directory, so a name holding ".." or
                 // an absolute path is treated as a missing profile.
@@ -257,9 +256,7 @@ namespace TrackingEngineWebApi.Controllers
         {
             if (IsProfileNameInvalid(updatedSetup.ProfileName))
             {
-                string errorProfileName = "Profile name is invalid";
-
-                return BadRequest(errorProfileName);
+                return BadRequest("Profile name is invalid");
             }
 
             string errorMsg = CheckIpAddressesFormat(updatedSetup.CameraIpAddress, updatedSetup.MicIpAddress);

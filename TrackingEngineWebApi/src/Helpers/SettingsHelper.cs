@@ -359,12 +359,10 @@ namespace TrackingEngineWebApi.Helpers
         /// </summary>
         private static bool CheckRoomProfileIsValid(RoomProfile roomProfile)
         {
-            bool result = !string.IsNullOrEmpty(roomProfile.Name)
+            return !string.IsNullOrEmpty(roomProfile.Name)
                 && !string.IsNullOrEmpty(roomProfile.CameraIpAddress)
                 && !string.IsNullOrEmpty(roomProfile.MicrophoneIpAddress)
                 && !string.IsNullOrEmpty(roomProfile.MicrophoneModel);
-
-            return result;
         }
 
         public static string CreateRoomProfilePath(string profileName)

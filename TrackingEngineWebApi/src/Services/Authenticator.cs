@@ -133,8 +133,7 @@ namespace TrackingEngineWebApi.Services
         private static string CreateDerivedKey(string password, byte[] salt, int iteration)
         {
             var derivedKey = KeyDerivation.Pbkdf2(password, salt, KeyDerivationPrf.HMACSHA256, iteration, 64);
-            var key = Convert.ToBase64String(derivedKey);
-            return key;
+            return Convert.ToBase64String(derivedKey);
         }
 
         /// <summary>
