@@ -204,8 +204,7 @@ namespace MicrophoneController.SscMessages
             JsonSerializerSettings serialiserSettings = new();
             serialiserSettings.ContractResolver = new LowercaseContractResolver();
 
-            var cnt = JsonConvert.SerializeObject(target, serialiserSettings);
-            return cnt;
+            return JsonConvert.SerializeObject(target, serialiserSettings);
         }
 
         /// <summary>

@@ -33,15 +33,15 @@ namespace System.Runtime.CompilerServices
         /// The single-flag form is stored as a one-element array so readers handle both forms
         /// alike.
         /// </summary>
-        public NullableAttribute(byte a)
+        public NullableAttribute(byte flag)
         {
-            NullableFlags = new byte[] { a };
+            NullableFlags = new byte[] { flag };
         }
 
-        public NullableAttribute(byte[] a)
+        public NullableAttribute(byte[] flags)
         {
             // The array is stored as given, not copied.
-            NullableFlags = a;
+            NullableFlags = flags;
         }
 
     }
@@ -64,9 +64,9 @@ namespace System.Runtime.CompilerServices
         /// </summary>
         public readonly byte Flag;
 
-        public NullableContextAttribute(byte a)
+        public NullableContextAttribute(byte flag)
         {
-            Flag = a;
+            Flag = flag;
         }
     }
 }

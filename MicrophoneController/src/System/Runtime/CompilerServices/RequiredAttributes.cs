@@ -28,14 +28,14 @@ namespace System.Runtime.CompilerServices
         /// </summary>
         public readonly byte[] NullableFlags;
 
-        public NullableAttribute(byte b)
+        public NullableAttribute(byte flag)
         {
-            NullableFlags = new[] { b };
+            NullableFlags = new[] { flag };
         }
 
-        public NullableAttribute(byte[] bs)
+        public NullableAttribute(byte[] flags)
         {
-            NullableFlags = bs;
+            NullableFlags = flags;
         }
     }
 }
