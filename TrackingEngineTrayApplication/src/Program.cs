@@ -63,15 +63,13 @@ namespace TrackingEngineTrayApplication
 
                 var configurationReader = new ConfigurationReader(configurationPath);
 
-                var httpsPort = -1;
-                if (configurationReader.TryGetHttpsPort(out httpsPort))
+                if (configurationReader.TryGetHttpsPort(out var httpsPort))
                 {
                     _appUri = new Uri($"https://localhost:{httpsPort}/index.html");
                 }
                 else
                 {
-                    var httpPort = -1;
-                    if (configurationReader.TryGetHttpPort(out httpPort))
+                    if (configurationReader.TryGetHttpPort(out var httpPort))
                     {
                         _appUri = new Uri($"http://localhost:{httpPort}/index.html");
                     }
